@@ -1,0 +1,133 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace check_url.Tests
+{
+    /// <summary>
+    /// Runs the built check_url.dll as a child process against an HttpListener on 127.0.0.1.
+    /// </summary>
+    public class ProgramTests
+    {
+        [Fact]
+        public void HelpPrintsSyntaxAndExits3()
+        {
+            foreach (string[] args in new[] { new[] { "-h" }, new string[0] })
+            {
+                var (code, output) = Run(args);
+                Assert.Equal(3, code);
+                Assert.Contains("Syntax:", output);
+            }
+        }
+
+        [Fact]
+        public void ProbePrintsStatusAndTime()
+        {
+            var (code, output) = Run("-U", Serve(c => "hello"));
+            Assert.Equal(0, code);
+            Assert.Matches(@"^OK\|time=[\d.]+s;;;;$", output.Trim());
+        }
+
+        [Fact]
+        public void ShowPagePrintsBodyBeforeStatus()
+        {
+            var (code, output) = Run("-U", Serve(c => "hello"), "-O");
+            Assert.Equal(0, code);
+            Assert.StartsWith("hello", output);
+            Assert.Contains("OK|time=", output);
+        }
+
+        [Fact]
+        public void RedirectIsFollowedOnlyWithF()
+        {
+            string url = Serve(c =>
+            {
+                if (c.Request.Url.AbsolutePath == "/")
+                    c.Response.Redirect("/page");
+                return "page";
+            });
+            var (code, output) = Run("-U", url);
+            Assert.Equal(0, code);
+            Assert.StartsWith("Found|time=", output);
+            (code, output) = Run("-U", url, "-F");
+            Assert.Equal(0, code);
+            Assert.StartsWith("OK|time=", output);
+        }
+
+        [Fact]
+        public void TimeoutExits2()
+        {
+            var (code, output) = Run("-U", Serve(c => { Thread.Sleep(3000); return ""; }), "-T", "300");
+            Assert.Equal(2, code);
+            Assert.Contains("timed out", output);
+        }
+
+        [Fact]
+        public void BasicSendsAuthorizationHeader()
+        {
+            string authorization = null;
+            var (code, output) = Run("-U", Serve(c => { authorization = c.Request.Headers["Authorization"]; return ""; }), "--basic", "user:pass");
+            Assert.Equal(0, code);
+            Assert.Equal("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("user:pass")), authorization);
+        }
+
+        [Fact]
+        public void ErrorStatusExits2()
+        {
+            var (code, output) = Run("-U", Serve(c => { c.Response.StatusCode = 404; return ""; }));
+            Assert.Equal(2, code);
+            Assert.Contains("(404) Not Found", output);
+        }
+
+        [Theory]
+        [InlineData("ERROR in parsing argument -U: missing value", "-O", "-U")]
+        [InlineData("ERROR in parsing argument -x, type -h for the help", "-x")]
+        [InlineData("ERROR in parsing argument --basic", "--basic", "user:pass", "-U", "http://127.0.0.1:1/")]
+        public void ArgumentErrorsExit3(string expected, params string[] args)
+        {
+            var (code, output) = Run(args);
+            Assert.Equal(3, code);
+            Assert.StartsWith(expected, output);
+        }
+
+        static (int Code, string Output) Run(params string[] args)
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "check_url.dll"));
+            foreach (string arg in args)
+                start.ArgumentList.Add(arg);
+            using var process = Process.Start(start);
+            string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            return (process.ExitCode, output);
+        }
+
+        // Serves each request with the body that answer returns, on a free port of 127.0.0.1.
+        static string Serve(Func<HttpListenerContext, string> answer)
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+            free.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            Task.Run(() =>
+            {
+                while (true)
+                {
+                    var context = listener.GetContext();
+                    context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(answer(context)));
+                    context.Response.Close();
+                }
+            });
+            return url;
+        }
+    }
+}
