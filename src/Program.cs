@@ -111,7 +111,12 @@ namespace check_url
                     }
                 }
 
-                // If -U was never given, web is null here and this line throws outside the try.
+                // Without -U there is nothing to probe: only the help is printed, and the process exits with 3.
+                if (web == null)
+                {
+                    Manual();
+                    Environment.Exit(3);
+                }
                 web.Method = "GET";
                 try
                 {

@@ -89,11 +89,13 @@ namespace check_url.Tests
         [InlineData("ERROR in parsing argument -U: missing value", "-O", "-U")]
         [InlineData("ERROR in parsing argument -x, type -h for the help", "-x")]
         [InlineData("ERROR in parsing argument --basic", "--basic", "user:pass", "-U", "http://127.0.0.1:1/")]
+        [InlineData("Syntax:", "-O")]
         public void ArgumentErrorsExit3(string expected, params string[] args)
         {
             var (code, output) = Run(args);
             Assert.Equal(3, code);
             Assert.StartsWith(expected, output);
+            Assert.DoesNotContain("Exception", output);
         }
 
         static (int Code, string Output) Run(params string[] args)
