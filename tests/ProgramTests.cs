@@ -85,10 +85,66 @@ namespace check_url.Tests
             Assert.Contains("(404) Not Found", output);
         }
 
+        [Fact]
+        public void NtlmSendsDomainAndUser()
+        {
+            string domainUser = null;
+            string url = Serve(c =>
+            {
+                string authorization = c.Request.Headers["Authorization"];
+                byte[] message = authorization == null ? null : Convert.FromBase64String(authorization.Substring(5));
+                if (message != null && message[8] == 3)
+                {
+                    domainUser = Field(message, 28) + "\\" + Field(message, 36);
+                    return "";
+                }
+                c.Response.StatusCode = 401;
+                c.Response.AddHeader("WWW-Authenticate", message == null ? "NTLM" : "NTLM " + Convert.ToBase64String(Challenge(message)));
+                return "";
+            });
+            var (code, output) = Run("-U", url, "--ntlm", @"CORP\bob:pw");
+            Assert.Equal(0, code);
+            Assert.Equal(@"CORP\bob", domainUser);
+        }
+
+        // A type 2 message that repeats the client's flags, with the names the client requires in its target info.
+        static byte[] Challenge(byte[] negotiate)
+        {
+            var info = new MemoryStream();
+            var writer = new BinaryWriter(info);
+            foreach (var (id, name) in new[] { (2, "CORP"), (1, "SERVER") })
+            {
+                writer.Write((short)id);
+                writer.Write((short)(name.Length * 2));
+                writer.Write(Encoding.Unicode.GetBytes(name));
+            }
+            writer.Write(0);
+            var message = new MemoryStream();
+            writer = new BinaryWriter(message);
+            writer.Write(Encoding.ASCII.GetBytes("NTLMSSP\0"));
+            writer.Write(2);
+            writer.Write(0L);
+            writer.Write(BitConverter.ToInt32(negotiate, 12));
+            writer.Write(new byte[16]);
+            writer.Write((short)info.Length);
+            writer.Write((short)info.Length);
+            writer.Write(56);
+            writer.Write(new byte[8]);
+            writer.Write(info.ToArray());
+            return message.ToArray();
+        }
+
+        // A UTF-16 field of a type 3 message, from its length and offset header.
+        static string Field(byte[] message, int header)
+        {
+            return Encoding.Unicode.GetString(message, BitConverter.ToInt32(message, header + 4), BitConverter.ToUInt16(message, header));
+        }
+
         [Theory]
         [InlineData("ERROR in parsing argument -U: missing value", "-O", "-U")]
         [InlineData("ERROR in parsing argument -x, type -h for the help", "-x")]
         [InlineData("ERROR in parsing argument --basic", "--basic", "user:pass", "-U", "http://127.0.0.1:1/")]
+        [InlineData("ERROR in parsing argument --ntlm", "-U", "http://127.0.0.1:1/", "--ntlm", "bob:pw")]
         [InlineData("Syntax:", "-O")]
         public void ArgumentErrorsExit3(string expected, params string[] args)
         {
