@@ -29,7 +29,17 @@ namespace check_url
                         // the request that -U creates.
                         case "-U":
                             if (args.Length > i + 1)
-                                web = (HttpWebRequest)WebRequest.Create(args[++i]);
+                            {
+                                try
+                                {
+                                    web = (HttpWebRequest)WebRequest.Create(args[++i]);
+                                }
+                                catch
+                                {
+                                    Console.WriteLine("ERROR in parsing argument -U");
+                                    Environment.Exit(3);
+                                }
+                            }
                             else
                             {
                                 Console.WriteLine("ERROR in parsing argument " + args[i] + ": missing value");
@@ -38,7 +48,17 @@ namespace check_url
                             break;
                         case "-T":
                             if (args.Length > i + 1)
-                                timeout = Convert.ToInt32(args[++i]);
+                            {
+                                try
+                                {
+                                    timeout = Convert.ToInt32(args[++i]);
+                                }
+                                catch
+                                {
+                                    Console.WriteLine("ERROR in parsing argument -T");
+                                    Environment.Exit(3);
+                                }
+                            }
                             else
                             {
                                 Console.WriteLine("ERROR in parsing argument " + args[i] + ": missing value");
@@ -50,7 +70,7 @@ namespace check_url
                             {
                                 try
                                 {
-                                    string[] LoginDomainPwd = args[++i].Split(':');
+                                    string[] LoginDomainPwd = args[++i].Split(':', 2);
                                     // The domain comes before the backslash and the user after it;
                                     // with no backslash, LoginDomain[1] throws and the catch
                                     // reports a parse error.

@@ -1,8 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Numerics;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -86,9 +89,10 @@ namespace check_url.Tests
         }
 
         [Fact]
-        public void NtlmSendsDomainAndUser()
+        public void NtlmSendsDomainUserAndPassword()
         {
             string domainUser = null;
+            bool passwordProved = false;
             string url = Serve(c =>
             {
                 string authorization = c.Request.Headers["Authorization"];
@@ -96,15 +100,51 @@ namespace check_url.Tests
                 if (message != null && message[8] == 3)
                 {
                     domainUser = Field(message, 28) + "\\" + Field(message, 36);
+                    passwordProved = Proves(message.AsSpan(BitConverter.ToInt32(message, 24), BitConverter.ToUInt16(message, 20)).ToArray(), "bob", "CORP", "p:w");
                     return "";
                 }
                 c.Response.StatusCode = 401;
                 c.Response.AddHeader("WWW-Authenticate", message == null ? "NTLM" : "NTLM " + Convert.ToBase64String(Challenge(message)));
                 return "";
             });
-            var (code, output) = Run("-U", url, "--ntlm", @"CORP\bob:pw");
+            var (code, output) = Run("-U", url, "--ntlm", @"CORP\bob:p:w");
             Assert.Equal(0, code);
             Assert.Equal(@"CORP\bob", domainUser);
+            Assert.True(passwordProved);
+        }
+
+        // Whether an NTLMv2 response was made with this password, for the zero server challenge of Challenge.
+        static bool Proves(byte[] response, string user, string domain, string password)
+        {
+            byte[] key = HMACMD5.HashData(Md4(Encoding.Unicode.GetBytes(password)), Encoding.Unicode.GetBytes(user.ToUpperInvariant() + domain));
+            byte[] proof = HMACMD5.HashData(key, new byte[8].Concat(response.Skip(16)).ToArray());
+            return proof.SequenceEqual(response.Take(16));
+        }
+
+        // MD4 (RFC 1320), which the NTLM password hash needs and .NET does not offer.
+        static byte[] Md4(byte[] input)
+        {
+            byte[] bytes = new byte[(input.Length + 72) / 64 * 64];
+            input.CopyTo(bytes, 0);
+            bytes[input.Length] = 0x80;
+            BitConverter.GetBytes((long)input.Length * 8).CopyTo(bytes, bytes.Length - 8);
+            uint[] h = { 0x67452301, 0xefcdab89, 0x98badcfe, 0x10325476 };
+            int[] order3 = { 0, 8, 4, 12, 2, 10, 6, 14, 1, 9, 5, 13, 3, 11, 7, 15 };
+            int[][] shifts = { new[] { 3, 7, 11, 19 }, new[] { 3, 5, 9, 13 }, new[] { 3, 9, 11, 15 } };
+            for (int block = 0; block < bytes.Length; block += 64)
+            {
+                uint a = h[0], b = h[1], c = h[2], d = h[3];
+                for (int i = 0; i < 48; i++)
+                {
+                    int round = i / 16, j = i % 16;
+                    uint f = round == 0 ? (b & c) | (~b & d) : round == 1 ? (b & c) | (b & d) | (c & d) : b ^ c ^ d;
+                    int k = round == 0 ? j : round == 1 ? j % 4 * 4 + j / 4 : order3[j];
+                    uint t = BitOperations.RotateLeft(a + f + BitConverter.ToUInt32(bytes, block + k * 4) + new uint[] { 0, 0x5a827999, 0x6ed9eba1 }[round], shifts[round][j % 4]);
+                    a = d; d = c; c = b; b = t;
+                }
+                h[0] += a; h[1] += b; h[2] += c; h[3] += d;
+            }
+            return h.SelectMany(BitConverter.GetBytes).ToArray();
         }
 
         // A type 2 message that repeats the client's flags, with the names the client requires in its target info.
@@ -145,6 +185,9 @@ namespace check_url.Tests
         [InlineData("ERROR in parsing argument -x, type -h for the help", "-x")]
         [InlineData("ERROR in parsing argument --basic", "--basic", "user:pass", "-U", "http://127.0.0.1:1/")]
         [InlineData("ERROR in parsing argument --ntlm", "-U", "http://127.0.0.1:1/", "--ntlm", "bob:pw")]
+        [InlineData("ERROR in parsing argument -T", "-U", "http://127.0.0.1:1/", "-T", "5s")]
+        [InlineData("ERROR in parsing argument -U", "-U", "notaurl")]
+        [InlineData("ERROR in parsing argument -U", "-U", "ftp://127.0.0.1/")]
         [InlineData("Syntax:", "-O")]
         public void ArgumentErrorsExit3(string expected, params string[] args)
         {
