@@ -100,7 +100,7 @@ namespace check_url.Tests
                 if (message != null && message[8] == 3)
                 {
                     domainUser = Field(message, 28) + "\\" + Field(message, 36);
-                    passwordProved = Proves(message.AsSpan(BitConverter.ToInt32(message, 24), BitConverter.ToUInt16(message, 20)).ToArray(), "bob", "CORP", "p:w");
+                    passwordProved = Proves(Bytes(message, 20), "bob", "CORP", "p:w");
                     return "";
                 }
                 c.Response.StatusCode = 401;
@@ -131,6 +131,7 @@ namespace check_url.Tests
             uint[] h = { 0x67452301, 0xefcdab89, 0x98badcfe, 0x10325476 };
             int[] order3 = { 0, 8, 4, 12, 2, 10, 6, 14, 1, 9, 5, 13, 3, 11, 7, 15 };
             int[][] shifts = { new[] { 3, 7, 11, 19 }, new[] { 3, 5, 9, 13 }, new[] { 3, 9, 11, 15 } };
+            uint[] adds = { 0, 0x5a827999, 0x6ed9eba1 };
             for (int block = 0; block < bytes.Length; block += 64)
             {
                 uint a = h[0], b = h[1], c = h[2], d = h[3];
@@ -139,7 +140,7 @@ namespace check_url.Tests
                     int round = i / 16, j = i % 16;
                     uint f = round == 0 ? (b & c) | (~b & d) : round == 1 ? (b & c) | (b & d) | (c & d) : b ^ c ^ d;
                     int k = round == 0 ? j : round == 1 ? j % 4 * 4 + j / 4 : order3[j];
-                    uint t = BitOperations.RotateLeft(a + f + BitConverter.ToUInt32(bytes, block + k * 4) + new uint[] { 0, 0x5a827999, 0x6ed9eba1 }[round], shifts[round][j % 4]);
+                    uint t = BitOperations.RotateLeft(a + f + BitConverter.ToUInt32(bytes, block + k * 4) + adds[round], shifts[round][j % 4]);
                     a = d; d = c; c = b; b = t;
                 }
                 h[0] += a; h[1] += b; h[2] += c; h[3] += d;
@@ -174,10 +175,16 @@ namespace check_url.Tests
             return message.ToArray();
         }
 
-        // A UTF-16 field of a type 3 message, from its length and offset header.
+        // A UTF-16 field of a type 3 message.
         static string Field(byte[] message, int header)
         {
-            return Encoding.Unicode.GetString(message, BitConverter.ToInt32(message, header + 4), BitConverter.ToUInt16(message, header));
+            return Encoding.Unicode.GetString(Bytes(message, header));
+        }
+
+        // A field of a type 3 message, from its length and offset header.
+        static byte[] Bytes(byte[] message, int header)
+        {
+            return message.AsSpan(BitConverter.ToInt32(message, header + 4), BitConverter.ToUInt16(message, header)).ToArray();
         }
 
         [Theory]
