@@ -75,8 +75,7 @@ namespace check_url
                                     // with no backslash, LoginDomain[1] throws and the catch
                                     // reports a parse error.
                                     string[] LoginDomain = LoginDomainPwd[0].Split('\\');
-                                    NetworkCredential myCredentials = new NetworkCredential(LoginDomain[1], LoginDomainPwd[1], LoginDomain[0]);
-                                    web.Credentials = myCredentials;
+                                    web.Credentials = new NetworkCredential(LoginDomain[1], LoginDomainPwd[1], LoginDomain[0]);
                                 }
                                 catch
                                 {
@@ -95,11 +94,9 @@ namespace check_url
                             {
                                 try
                                 {
-                                    string p = args[++i];
                                     // The whole "user:password" string is encoded as given, using
                                     // the system default code page rather than UTF-8.
-                                    p = Convert.ToBase64String(Encoding.Default.GetBytes(p));
-                                    web.Headers["Authorization"] = "Basic " + p;
+                                    web.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.Default.GetBytes(args[++i]));
                                 }
                                 catch
                                 {
