@@ -94,8 +94,8 @@ namespace check_url
                             {
                                 try
                                 {
-                                    // The whole "user:password" string is encoded as given, using
-                                    // the system default code page rather than UTF-8.
+                                    // The whole "user:password" string is encoded as given, with
+                                    // Encoding.Default, which is UTF-8 on .NET.
                                     web.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.Default.GetBytes(args[++i]));
                                 }
                                 catch
